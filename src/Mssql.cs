@@ -713,11 +713,11 @@ namespace Retail.DataAccess
 
                                 comm.ExecuteNonQuery();
 
-                                // Value is the zero based index, so the last item reports Count
-                                // minus 1, for example 2 of 3 is about 66.7 percent, never 100.
+                                // Value is the 1-based position, so the last item reports 100
+                                // percent, for example 2 of 3 is about 66.7 percent.
                                 // IndexOf finds the first equal item, so duplicates repeat an
-                                // earlier index.
-                                if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param)));
+                                // earlier position.
+                                if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param) + 1));
 
                                 // Must be cleared before the next item, or AddRange would pile
                                 // this item's parameters onto the next call.
@@ -884,7 +884,7 @@ namespace Retail.DataAccess
 
                                 adp.Fill(dsTemp);
 
-                                if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param)));
+                                if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param) + 1));
 
                                 // Tables are moved one at a time because a DataTable can belong to
                                 // only one DataSet.
@@ -1040,7 +1040,7 @@ namespace Retail.DataAccess
 
                             adp.Fill(param.DataSet);
 
-                            if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param)));
+                            if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param) + 1));
 
                             comm.Parameters.Clear();
                         }
@@ -1192,7 +1192,7 @@ namespace Retail.DataAccess
 
                                 comm.ExecuteNonQuery();
 
-                                if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param)));
+                                if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param) + 1));
 
                                 comm.Parameters.Clear();
                             }
@@ -1351,7 +1351,7 @@ namespace Retail.DataAccess
 
                                 adp.Fill(dsTemp);
 
-                                if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param)));
+                                if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param) + 1));
 
                                 while (dsTemp.Tables.Count != 0)
                                 {
@@ -1501,7 +1501,7 @@ namespace Retail.DataAccess
 
                             adp.Fill(param.DataSet);
 
-                            if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param)));
+                            if (OnProgressChanged != null) OnProgressChanged(this, new ProgressEventArgs(paramA.Count, paramA.IndexOf(param) + 1));
 
                             comm.Parameters.Clear();
                         }
