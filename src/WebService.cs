@@ -398,7 +398,9 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                return m_RetailService.ExecuteScalarA(token, ref dataParam);
+                object returnValue = m_RetailService.ExecuteScalarA(token, ref dataParam);
+                this.CopyParameter(Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter, param);
+                return returnValue;
             }
             catch (Exception error)
             {
@@ -616,7 +618,7 @@ namespace Retail.DataAccess
         #region SQL TSQL
 
         /// <summary>
-        /// GetProc
+        /// GetSqlParam
         /// </summary>
         /// <param name="param"></param>
         /// <returns></returns>
@@ -626,7 +628,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                byte[] dataResult = m_RetailService.GetProc(token, ref dataParam);
+                byte[] dataResult = m_RetailService.GetSqlParam(token, ref dataParam);
                 CommandParameter newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter);
                 this.CopyParameter(newCommandParam, param);
                 DataSet ds = (DataSet)Retail.Util.ObjectUtil.Instance.DeCompressObject(dataResult);
@@ -641,7 +643,7 @@ namespace Retail.DataAccess
         }
 
         /// <summary>
-        /// GetProc
+        /// GetSqlParam
         /// </summary>
         /// <param name="param"></param>
         /// <returns></returns>
@@ -652,7 +654,7 @@ namespace Retail.DataAccess
                 if (param.Count == 0) { return null; }
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                byte[] dataResult = m_RetailService.GetProcA(token, ref dataParam);
+                byte[] dataResult = m_RetailService.GetSqlParamA(token, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
                 DataSet ds = (DataSet)Retail.Util.ObjectUtil.Instance.DeCompressObject(dataResult);

@@ -127,6 +127,28 @@ namespace Retail.DataAccess.DataService
         }
 
         /// <summary>
+        /// Parameterised SQL text result sets
+        /// </summary>
+        [SoapDocumentMethod(NS + "GetSqlParam", RequestNamespace = NS, ResponseNamespace = NS, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public byte[] GetSqlParam(byte[] token, ref byte[] dataParam)
+        {
+            object[] results = Invoke("GetSqlParam", new object[] { token, dataParam });
+            dataParam = (byte[])results[1];
+            return (byte[])results[0];
+        }
+
+        /// <summary>
+        /// Parameterised SQL texts' result sets of a list
+        /// </summary>
+        [SoapDocumentMethod(NS + "GetSqlParamA", RequestNamespace = NS, ResponseNamespace = NS, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public byte[] GetSqlParamA(byte[] token, ref byte[] dataParam)
+        {
+            object[] results = Invoke("GetSqlParamA", new object[] { token, dataParam });
+            dataParam = (byte[])results[1];
+            return (byte[])results[0];
+        }
+
+        /// <summary>
         /// Parameterised SQL text into the command's DataSet
         /// </summary>
         [SoapDocumentMethod(NS + "GetDataSetSql", RequestNamespace = NS, ResponseNamespace = NS, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]

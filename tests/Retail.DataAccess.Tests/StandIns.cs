@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using Retail.Util;
+using Xunit;
 
 namespace Retail.DataAccess.Tests
 {
@@ -39,5 +41,71 @@ namespace Retail.DataAccess.Tests
                 Password = EncryptUtil.Instance.EncryptString(password ?? Get("POS_PASSWORD"))
             };
         }
+        /// <summary>The RetailService stand-in on the given port setting.</summary>
+        public static WebServiceInfo Service(string portSetting = "SERVICE_PORT", string token = null)
+        {
+            return new WebServiceInfo
+            {
+                ServiceURL = string.Format("http://{0}:{1}/RetailService.asmx", Get("SERVICE_HOST"), Get(portSetting)),
+                Token = token ?? Get("SERVICE_TOKEN")
+            };
+        }
+
+        public static CommandParameter AddCustomer(string name)
+        {
+            CommandParameter cmd = new CommandParameter("usp_AddCustomer");
+            cmd.AddParameter("@CustName", name);
+            cmd.AddParameter("@NewID", null, ParameterDirection.Output, SqlDbType.Int);
+            return cmd;
+        }
+
+        public static CommandParameter GetCustomer(int id)
+        {
+            CommandParameter cmd = new CommandParameter("usp_GetCustomer");
+            cmd.AddParameter("@ID", id, ParameterDirection.Input, SqlDbType.Int);
+            return cmd;
+        }
+
+        public static CommandParameter Insert(string name, decimal balance)
+        {
+            CommandParameter cmd = new CommandParameter("INSERT INTO Customer (Name, Joined, Balance, Active) VALUES (@Name, @Joined, @Balance, @Active)");
+            cmd.AddParameter("@Name", name, ParameterDirection.Input, SqlDbType.VarChar, 50);
+            cmd.AddParameter("@Joined", Joined, ParameterDirection.Input, SqlDbType.DateTime);
+            cmd.AddParameter("@Balance", balance, ParameterDirection.Input, SqlDbType.Decimal);
+            cmd.AddParameter("@Active", true, ParameterDirection.Input, SqlDbType.Bit);
+            return cmd;
+        }
+
+        public static readonly DateTime Joined = new DateTime(2024, 5, 6, 7, 8, 9);
+
+        public static CommandParameter Select(string name)
+        {
+            CommandParameter cmd = new CommandParameter("SELECT Name, Joined, Balance, Active FROM Customer WHERE Name = @Name");
+            cmd.AddParameter("@Name", name);
+            return cmd;
+        }
     }
+
+    /// <summary>
+    /// Tables and procedures (MariaDB's dialect) made once for the tests against the stand-ins.
+    /// </summary>
+    public class Schema
+    {
+        public Schema()
+        {
+            Mssql db = new Mssql(StandIns.Database());
+            db.ExecuteScalar("DROP TABLE IF EXISTS Customer; DROP TABLE IF EXISTS CustomerNote; " +
+                "CREATE TABLE Customer (CustomerID INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(50) NULL, Joined DATETIME NULL, Balance DECIMAL(10,2) NULL, Active BIT NULL); " +
+                "CREATE TABLE CustomerNote (NoteID INT AUTO_INCREMENT PRIMARY KEY, CustomerID INT, Note VARCHAR(100))");
+            db.ExecuteScalar("CREATE OR REPLACE PROCEDURE usp_AddCustomer(IN CustName VARCHAR(50), OUT NewID INT) " +
+                "BEGIN INSERT INTO Customer (Name) VALUES (CustName); SET NewID = LAST_INSERT_ID(); SELECT NewID * 10; END");
+            db.ExecuteScalar("CREATE OR REPLACE PROCEDURE usp_AddNote(IN ParentID INT, IN Note VARCHAR(100)) " +
+                "BEGIN INSERT INTO CustomerNote (CustomerID, Note) VALUES (ParentID, Note); END");
+            db.ExecuteScalar("CREATE OR REPLACE PROCEDURE usp_GetCustomer(IN ID INT) " +
+                "BEGIN SELECT CustomerID, Name FROM Customer WHERE CustomerID = ID; SELECT COUNT(*) AS Notes FROM CustomerNote WHERE CustomerID = ID; END");
+        }
+    }
+
+    [CollectionDefinition("Stand-ins")]
+    public class StandInsCollection : ICollectionFixture<Schema> { }
 }
