@@ -23,6 +23,7 @@ namespace Retail.DataAccess.Tests
             DatabaseInfo blank = StandIns.Database();
             blank.Server = " \\SQLEXPRESS";
             Assert.False(new Mssql(blank).CheckConnection());
+            Assert.False(new Mssql(new DatabaseInfo { ConnectMode = DatabaseInfo.Mode.Windows }).CheckConnection());
         }
 
         [Fact]
