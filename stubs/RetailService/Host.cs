@@ -2,7 +2,6 @@
 // program runs ASP.NET in-process (ApplicationHost) for the site around its bin/ folder and feeds
 // it the requests of an HttpListener on SERVICE_HOST:SERVICE_PORT (127.0.0.1:8081).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading;

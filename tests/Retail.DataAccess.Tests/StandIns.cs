@@ -41,12 +41,12 @@ namespace Retail.DataAccess.Tests
                 Password = EncryptUtil.Instance.EncryptString(password ?? Get("POS_PASSWORD"))
             };
         }
-        /// <summary>The RetailService stand-in on the given port setting.</summary>
-        public static WebServiceInfo Service(string portSetting = "SERVICE_PORT", string token = null)
+        /// <summary>The RetailService stand-in's address, on SERVICE_PORT unless another port is given.</summary>
+        public static WebServiceInfo Service(string port = null, string token = null)
         {
             return new WebServiceInfo
             {
-                ServiceURL = string.Format("http://{0}:{1}/RetailService.asmx", Get("SERVICE_HOST"), Get(portSetting)),
+                ServiceURL = string.Format("http://{0}:{1}/RetailService.asmx", Get("SERVICE_HOST"), port ?? Get("SERVICE_PORT")),
                 Token = token ?? Get("SERVICE_TOKEN")
             };
         }

@@ -22,7 +22,7 @@ namespace Retail.DataAccess.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return new WebServiceInfo { ServiceURL = "http://" + StandIns.Get("SERVICE_HOST") + ":" + port + "/RetailService.asmx", Token = StandIns.Get("SERVICE_TOKEN") };
+            return StandIns.Service(port.ToString());
         }
 
         [Fact]
@@ -58,7 +58,7 @@ namespace Retail.DataAccess.Tests
             m_Db.ExecSqlParam(ref insert);
             Assert.NotEqual(TimeZoneInfo.Local.BaseUtcOffset, TimeZoneInfo.FindSystemTimeZoneById(StandIns.Get("SERVICE_TZ")).BaseUtcOffset);
 
-            WebService other = new WebService(StandIns.Database(), new List<WebServiceInfo> { StandIns.Service("SERVICE_TZ_PORT") });
+            WebService other = new WebService(StandIns.Database(), new List<WebServiceInfo> { StandIns.Service(StandIns.Get("SERVICE_TZ_PORT")) });
             CommandParameter select = StandIns.Select(name);
 
             // The DataSet's transfer moves its DateTimes from the back office's zone into this
