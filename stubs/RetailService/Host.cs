@@ -51,7 +51,8 @@ namespace Retail.WebService
             catch (Exception error)
             {
                 Console.Error.WriteLine(error);
-                context.Response.StatusCode = 500;
+                // A client that went away has its headers sent already, and nothing to answer.
+                try { context.Response.StatusCode = 500; } catch (InvalidOperationException) { }
             }
             finally
             {
