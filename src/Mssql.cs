@@ -381,9 +381,8 @@ namespace Retail.DataAccess
         }
 
         /// <summary>
-        /// Suppress runs the work outside any ambient transaction, so each command commits on its
-        /// own and Complete rolls nothing back. The isolation level and timeout do not apply to a
-        /// suppressed scope.
+        /// Required runs the work in one transaction (the caller's ambient one, if any), so
+        /// Complete commits every command together and a failure rolls them all back.
         /// </summary>
         private TransactionScope CreateTransactionScope()
         {
@@ -394,7 +393,7 @@ namespace Retail.DataAccess
                 op.IsolationLevel = System.Transactions.IsolationLevel.ReadUncommitted;
                 op.Timeout = TimeSpan.MaxValue;
 
-                return new TransactionScope(TransactionScopeOption.Suppress, op);
+                return new TransactionScope(TransactionScopeOption.Required, op);
             }
             catch
             {
@@ -731,8 +730,8 @@ namespace Retail.DataAccess
                     }
                     catch
                     {
-                        // An error stops the batch; items already run stay executed, as the scope
-                        // is suppressed.
+                        // An error stops the batch; the scope is left without Complete, so the
+                        // items already run are rolled back.
                         WriteLog();
                         throw;
                     }

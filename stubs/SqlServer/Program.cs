@@ -1,7 +1,9 @@
 // SQL Server stand-in for the tests and the example of Retail.DataAccess (these machines have no
 // SQL Server). A small TDS 7.4 server: it answers PRELOGIN without encryption, logs each LOGIN7 in
 // to MariaDB with the same user, password and database, and runs every SQL batch and procedure
-// call there through MySqlConnector, so the SQL it takes is MariaDB's dialect.
+// call there through MySqlConnector, so the SQL it takes is MariaDB's dialect. Transaction
+// manager requests (a TransactionScope's local transaction) begin, commit and roll back a MariaDB
+// transaction of the same connection.
 // Settings (environment): SQL_HOST, SQL_PORT (127.0.0.1, 1433) and MARIADB_SERVER (MariaDB's
 // socket or host, /run/mysqld/mysqld.sock).
 using System.Data;
@@ -34,14 +36,17 @@ static class Program
 /// <summary>One TDS connection and its own MariaDB connection.</summary>
 sealed class TdsSession(TcpClient client, string mariaDb)
 {
-    const byte SqlBatch = 1, Rpc = 3, Attention = 6, Login7 = 16, PreLogin = 18, Reply = 4;
+    const byte SqlBatch = 1, Rpc = 3, Attention = 6, TransactionManager = 14, Login7 = 16, PreLogin = 18, Reply = 4;
     const byte TokenDone = 0xFD, TokenDoneProc = 0xFE, TokenDoneInProc = 0xFF;
     const ushort DoneMore = 0x1, DoneError = 0x2, DoneCount = 0x10, DoneAttention = 0x20;
     const ushort ProcIdExecuteSql = 10;
+    const ushort TmBegin = 5, TmCommit = 7, TmRollback = 8;
+    static readonly string[] IsolationLevels = { null, "READ UNCOMMITTED", "READ COMMITTED", "REPEATABLE READ", "SERIALIZABLE" };
     const int PacketSize = 4096;
 
     readonly NetworkStream m_Stream = client.GetStream();
     MySqlConnection m_Db;
+    long m_TransactionId;
 
     public void Run()
     {
@@ -55,6 +60,7 @@ sealed class TdsSession(TcpClient client, string mariaDb)
                     case Login7: if (!Login(body)) return; break;
                     case SqlBatch: Send(Execute(body, false)); break;
                     case Rpc: Send(Execute(body, true)); break;
+                    case TransactionManager: Send(Transact(body)); break;
                     case Attention: Send(new TdsWriter().Done(TokenDone, DoneAttention, 0, 0)); break;
                     default: Send(new TdsWriter().Error(50000, "Unsupported TDS message " + type).Done(TokenDone, DoneError, 0, 0)); break;
                 }
@@ -190,6 +196,43 @@ sealed class TdsSession(TcpClient client, string mariaDb)
         {
             return new TdsWriter().Error(50000, e.Message).Done(rpc ? TokenDoneProc : TokenDone, DoneError, 0, 0);
         }
+    }
+
+    /// <summary>TM_BEGIN_XACT (with its isolation level), TM_COMMIT_XACT or TM_ROLLBACK_XACT on
+    /// MariaDB, answered with the ENVCHANGE that carries the transaction's descriptor.</summary>
+    TdsWriter Transact(byte[] body)
+    {
+        TdsReader r = new TdsReader(body);
+        r.Skip(BitConverter.ToInt32(body, 0)); // ALL_HEADERS
+        ushort request = r.UShort();
+        TdsWriter w = new TdsWriter();
+        try
+        {
+            if (request == TmBegin)
+            {
+                byte level = r.Byte();
+                if (level >= 1 && level < IsolationLevels.Length) Sql("SET SESSION TRANSACTION ISOLATION LEVEL " + IsolationLevels[level]);
+                Sql("START TRANSACTION");
+                w.Byte(0xE3).UShort(11).Byte(8).Byte(8).Long(++m_TransactionId).Byte(0);
+            }
+            else if (request == TmCommit || request == TmRollback)
+            {
+                Sql(request == TmCommit ? "COMMIT" : "ROLLBACK");
+                w.Byte(0xE3).UShort(11).Byte((byte)(request == TmCommit ? 9 : 10)).Byte(0).Byte(8).Long(m_TransactionId);
+            }
+            else throw new NotSupportedException("Transaction manager request " + request);
+            return w.Done(TokenDone, 0, 0, 0);
+        }
+        catch (Exception e)
+        {
+            return new TdsWriter().Error(50000, e.Message).Done(TokenDone, DoneError, 0, 0);
+        }
+    }
+
+    void Sql(string text)
+    {
+        using MySqlCommand command = new MySqlCommand(text, m_Db);
+        command.ExecuteNonQuery();
     }
 
     TdsWriter ExecuteRpc(TdsReader r)

@@ -51,6 +51,11 @@ namespace Retail.DataAccess.Tests
             string id = first.GetParameterValue("@NewID");
             Assert.NotEqual("", id);
             Assert.Equal("first visit", Db.ExecuteScalar("SELECT Note FROM CustomerNote WHERE CustomerID = " + id));
+
+            // A failing item rolls back the items of its batch that already ran.
+            List<CommandParameter> failing = new List<CommandParameter> { StandIns.AddCustomer("RolledBack"), new CommandParameter("usp_NoSuchProcedure") };
+            Assert.ThrowsAny<Exception>(() => Db.ExecProc(ref failing));
+            Assert.Equal(0L, Convert.ToInt64(Db.ExecuteScalar("SELECT COUNT(*) FROM Customer WHERE Name = 'RolledBack'")));
         }
 
         [Fact]
