@@ -177,8 +177,9 @@ namespace Retail.DataAccess
         {
             try
             {
-                // Set to referto original SqlParam
-                SqlParam newparam = new SqlParam(param.SqlParameter)
+                // A copy of the original's SqlParameter, so each command keeps its own; the
+                // value comes from the original through ReferID
+                SqlParam newparam = new SqlParam((SqlParameter)((ICloneable)param.SqlParameter).Clone())
                 {
                     Key = aliasname,
                     Direction = direction,
@@ -212,7 +213,7 @@ namespace Retail.DataAccess
                     {
                         commandparameterlist.ForEach(commandParameter =>
                         {
-                            commandParameter.SqlParamList.ForEach(sqlParam =>
+                            commandParameter?.SqlParamList.ForEach(sqlParam =>
                             {
                                 if (sqlParam.ID.Equals(p.ReferID))
                                 {

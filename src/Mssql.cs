@@ -907,8 +907,8 @@ namespace Retail.DataAccess
                 }
 
                 // Output values are moved only after every item succeeds, unlike ExecProc which
-                // moves them per item; a null entry in the list throws here.
-                paramA.ForEach(p => { p.MoveValue(); });
+                // moves them per item; null entries are skipped here too.
+                paramA.ForEach(p => { if (p != null) p.MoveValue(); });
 
                 return returnDataSet;
             }
@@ -1046,8 +1046,7 @@ namespace Retail.DataAccess
                     }
                 }
 
-                // A null entry in paramA throws here, although the loop above skipped it.
-                paramA.ForEach(p => { p.MoveValue(); });
+                paramA.ForEach(p => { if (p != null) p.MoveValue(); });
             }
             catch
             {
@@ -1199,7 +1198,7 @@ namespace Retail.DataAccess
 
                         // Output values are moved inside the try, so a failure in MoveValue is
                         // still logged and thrown.
-                        paramA.ForEach(p => { p.MoveValue(); });
+                        paramA.ForEach(p => { if (p != null) p.MoveValue(); });
 
                     }
                     catch
@@ -1370,7 +1369,7 @@ namespace Retail.DataAccess
                     }
                 }
 
-                paramA.ForEach(p => { p.MoveValue(); });
+                paramA.ForEach(p => { if (p != null) p.MoveValue(); });
 
                 return returnDataSet;
             }
@@ -1507,7 +1506,7 @@ namespace Retail.DataAccess
                     }
                 }
 
-                paramA.ForEach(p => { p.MoveValue(); });
+                paramA.ForEach(p => { if (p != null) p.MoveValue(); });
             }
             catch
             {

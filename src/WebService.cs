@@ -181,7 +181,7 @@ namespace Retail.DataAccess
             {
                 for (int p = 0; p < original.Count; p++)
                 {
-                    this.CopyParameter(original[p], target[p]);
+                    if (original[p] != null) this.CopyParameter(original[p], target[p]);
                 }
             }
             catch { throw; }
@@ -562,7 +562,7 @@ namespace Retail.DataAccess
                 m_RetailService.GetDataSetProcA(token, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
-                param.ForEach(p => AdjustDSTimeZone(p.DataSet));
+                param.ForEach(p => { if (p != null) AdjustDSTimeZone(p.DataSet); });
             }
             catch (Exception error)
             {
@@ -704,7 +704,7 @@ namespace Retail.DataAccess
                 m_RetailService.GetDataSetSqlA(token, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
-                param.ForEach(p => AdjustDSTimeZone(p.DataSet));
+                param.ForEach(p => { if (p != null) AdjustDSTimeZone(p.DataSet); });
             }
             catch (System.Exception error)
             {

@@ -44,7 +44,7 @@ namespace Retail.DataAccess.Tests
             CommandParameter second = new CommandParameter("usp_AddNote");
             second.AddParameter(first["@NewID"], "@ParentID");
             second.AddParameter("@Note", "first visit");
-            List<CommandParameter> list = new List<CommandParameter> { first, second };
+            List<CommandParameter> list = new List<CommandParameter> { first, null, second };
 
             Db.ExecProc(ref list);
 
@@ -62,7 +62,7 @@ namespace Retail.DataAccess.Tests
         public void GetProcNamesTablesAcrossBatchAndGetDataSetProcFillsEachCommand()
         {
             int kim = AddCustomer("Kim"), choi = AddCustomer("Choi");
-            List<CommandParameter> list = new List<CommandParameter> { StandIns.GetCustomer(kim), StandIns.GetCustomer(choi) };
+            List<CommandParameter> list = new List<CommandParameter> { StandIns.GetCustomer(kim), null, StandIns.GetCustomer(choi) };
 
             DataSet ds = Db.GetProc(ref list);
 
@@ -73,8 +73,8 @@ namespace Retail.DataAccess.Tests
 
             Db.GetDataSetProc(ref list);
 
-            Assert.Equal(2, list[1].DataSet.Tables.Count);
-            Assert.Equal(choi, list[1].DataSet.Tables[0].Rows[0]["CustomerID"]);
+            Assert.Equal(2, list[2].DataSet.Tables.Count);
+            Assert.Equal(choi, list[2].DataSet.Tables[0].Rows[0]["CustomerID"]);
             Assert.Equal("Kim", list[0].DataSet.Tables[0].Rows[0]["Name"]);
         }
 
@@ -84,7 +84,7 @@ namespace Retail.DataAccess.Tests
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             CommandParameter single = StandIns.Insert("Han" + tag, 12.34m);
             Db.ExecSqlParam(ref single);
-            List<CommandParameter> inserts = new List<CommandParameter> { StandIns.Insert("Yoon" + tag, -5.5m), StandIns.Insert("Jang" + tag, 0m) };
+            List<CommandParameter> inserts = new List<CommandParameter> { StandIns.Insert("Yoon" + tag, -5.5m), null, StandIns.Insert("Jang" + tag, 0m) };
             Db.ExecSqlParam(ref inserts);
 
             CommandParameter select = StandIns.Select("Han" + tag);

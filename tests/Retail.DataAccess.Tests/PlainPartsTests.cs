@@ -50,10 +50,13 @@ namespace Retail.DataAccess.Tests
             List<CommandParameter> list = new List<CommandParameter> { first, second };
 
             // What the first command's execution leaves in its output parameter.
-            first.GetParameterArray(list)[0].Value = 42;
+            System.Data.SqlClient.SqlParameter output = first.GetParameterArray(list)[0];
+            output.Value = 42;
             first.MoveValue();
 
             System.Data.SqlClient.SqlParameter referred = second.GetParameterArray(list)[0];
+            Assert.Equal("@NewID", output.ParameterName);
+            Assert.Equal(ParameterDirection.Output, output.Direction);
             Assert.Equal("@ParentID", referred.ParameterName);
             Assert.Equal(ParameterDirection.Input, referred.Direction);
             Assert.Equal(42, referred.Value);
