@@ -320,7 +320,7 @@ namespace Retail.DataAccess
             var allQueries = new StringBuilder();
             foreach (var commandParameter in commandParameters)
             {
-                allQueries.AppendLine(commandParameter.CommandText + "");
+                allQueries.AppendLine("EXEC " + commandParameter.CommandText + "");
 
                 foreach (var sqlParam in commandParameter.SqlParamList)
                 {
@@ -344,7 +344,8 @@ namespace Retail.DataAccess
                         }
                     }
 
-                    allQueries.AppendLine("  " + sqlParam.Key + " = " + valueStr + ",");
+                    bool isLast = sqlParam == commandParameter.SqlParamList[commandParameter.SqlParamList.Count - 1];
+                    allQueries.AppendLine("  " + sqlParam.Key + " = " + valueStr + (isLast ? "" : ","));
                 }
 
                 allQueries.AppendLine(";");
@@ -363,7 +364,7 @@ namespace Retail.DataAccess
                 {
                     var sqlParam = param.SqlParamList[i];
                     string val = "NULL";
-                    if (sqlParam.Value != null)
+                    if (sqlParam.Value != null && sqlParam.Value != DBNull.Value)
                     {
                         switch (sqlParam.DBType)
                         {
@@ -373,6 +374,11 @@ namespace Retail.DataAccess
                             case System.Data.SqlDbType.DateTime:
                             case System.Data.SqlDbType.Date:
                             case System.Data.SqlDbType.Time:
+                                if (sqlParam.Value is TimeSpan)
+                                {
+                                    val = "'" + sqlParam.Value + "'";
+                                    break;
+                                }
                                 var dt = (DateTime)sqlParam.Value;
                                 val = "'" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "'";
                                 break;

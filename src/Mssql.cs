@@ -295,6 +295,7 @@ namespace Retail.DataAccess
             }
             catch
             {
+                throw;
             }
 
         }
@@ -1404,10 +1405,12 @@ namespace Retail.DataAccess
             }
 
             #region Null Exception
-            // Checked after Open and before the try, so a null param returns without closing the
-            // open connection.
+            // Checked after Open and before the try, so the connection is closed here.
             if (param == null)
+            {
+                Close(conn);
                 return;
+            }
             #endregion
 
             SqlCommand comm = CreateCommand(180, conn, CommandType.Text);

@@ -17,10 +17,9 @@ namespace Retail.DataAccess
 
         public ProgressEventArgs(int total, int value)
         {
-            // With total zero the division below still throws, since value is reset but total
-            // stays zero.
+            // A total of zero counts as one, so the division below cannot fail.
             if (total == 0)
-                value = 1;
+                total = 1;
 
             Total = total;
             Value = value;

@@ -419,7 +419,7 @@ namespace Retail.DataAccess
             try
             {
                 StartConnect();
-                return m_RetailService.ExecuteScalar(token, strQry).ToString();
+                return ConvertUtil.Instance.ToString(m_RetailService.ExecuteScalar(token, strQry));
             }
             catch (Exception error)
             {

@@ -23,6 +23,7 @@ namespace Retail.DataAccess.Tests
         public void ExecuteScalarOfSqlText()
         {
             Assert.Equal(42L, Convert.ToInt64(Db.ExecuteScalar("SELECT 6 * 7")));
+            Assert.Equal("", Db.SelectOneValue("SELECT Name FROM Customer WHERE 1 = 0"));
         }
 
         [Fact]

@@ -43,6 +43,7 @@ namespace Retail.DataAccess.Tests
             m_Db.ExecSqlParam(ref list);
 
             Assert.Equal(new[] { 50m, 100m }, rates);
+            Assert.Equal(0m, new ProgressEventArgs(0, 0).Rate);
         }
 
         [Fact]

@@ -91,23 +91,28 @@ namespace Retail.DataAccess.Tests
         public void GenerateTestSqlQueryQuotesStringsAndConvertsDates()
         {
             string nl = Environment.NewLine;
-            Assert.Equal("usp_SaveCustomer" + nl +
+            Assert.Equal("EXEC usp_SaveCustomer" + nl +
                          "  @Name = 'O''Brien'," + nl +
                          "  @Joined = CONVERT(DATETIME, '2024-01-02 03:04:05.006', 121)," + nl +
                          "  @Note = NULL," + nl +
-                         "  @Qty = 5," + nl +
+                         "  @Qty = 5" + nl +
                          ";" + nl, CommandParameter.GenerateTestSqlQuery(SampleCommands()));
         }
 
         [Fact]
         public void GenerateTestSqlQuery2WritesExecWithUnicodeStrings()
         {
+            List<CommandParameter> commands = SampleCommands();
+            commands[0].AddParameter("@At", new TimeSpan(10, 30, 0), ParameterDirection.Input, SqlDbType.Time);
+            commands[0].AddParameter("@Left", DBNull.Value, ParameterDirection.Input, SqlDbType.DateTime);
             string nl = Environment.NewLine;
             Assert.Equal("EXEC usp_SaveCustomer" + nl +
                          "    @Name = N'O''Brien'," + nl +
                          "    @Joined = '2024-01-02 03:04:05'," + nl +
                          "    @Note = NULL," + nl +
-                         "    @Qty = 5" + nl + nl, CommandParameter.GenerateTestSqlQuery2(SampleCommands()));
+                         "    @Qty = 5," + nl +
+                         "    @At = '10:30:00'," + nl +
+                         "    @Left = NULL" + nl + nl, CommandParameter.GenerateTestSqlQuery2(commands));
         }
     }
 }
