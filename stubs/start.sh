@@ -47,6 +47,6 @@ start_service() {
 if ! wsdl_ok "$SERVICE_PORT" || ! wsdl_ok "$SERVICE_TZ_PORT"; then
   dotnet build RetailService/RetailService.csproj -v q -nologo
   start_service "$SERVICE_PORT"
-  # The second one runs in the back office's other time zone, for the time zone job.
+  # The second one runs in the back office's other time zone, for the tests of the time zone adjustment.
   start_service "$SERVICE_TZ_PORT" "$SERVICE_TZ"
 fi

@@ -6,7 +6,7 @@ using Xunit;
 namespace Retail.DataAccess.Tests
 {
     /// <summary>
-    /// Jobs both access layers carry, run through each of them (MssqlTests, WebServiceTests).
+    /// Calls both access layers carry, run through each of them (MssqlTests, WebServiceTests).
     /// </summary>
     public abstract class AccessLayerTests
     {
