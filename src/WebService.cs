@@ -25,7 +25,7 @@ namespace Retail.DataAccess
         private List<WebServiceInfo> m_WebServiceInfoList;
         private WebServiceInfo m_WebServiceInfo;
         private byte[] m_DatabaseInfoByte;
-        private byte[] token;
+        private byte[] m_TokenByte;
 
         public event ProgressChangeEventHandler OnProgressChanged;
 
@@ -127,7 +127,7 @@ namespace Retail.DataAccess
                 Uri uri = new Uri(m_WebServiceInfo.ServiceURL);
                 m_RetailService.Url = uri.AbsoluteUri;
                 Token = m_WebServiceInfo.Token;
-                token = ObjectUtil.Instance.CompressObject(m_WebServiceInfo.Token);
+                m_TokenByte = ObjectUtil.Instance.CompressObject(m_WebServiceInfo.Token);
             }
             catch { throw; }
         }
@@ -286,7 +286,7 @@ namespace Retail.DataAccess
                 if (ServiceIndex < 0) { WebServiceSetting(); }
                 GetApiToken();
                 if (IsWebServiceAlive()) { return; }
-                int StartServiceIndex = ServiceIndex;
+                int startServiceIndex = ServiceIndex;
                 do
                 {
                     ServiceIndex++;
@@ -294,7 +294,7 @@ namespace Retail.DataAccess
                     {
                         ServiceIndex = 0;
                     }
-                    if (StartServiceIndex == ServiceIndex)
+                    if (startServiceIndex == ServiceIndex)
                     {
                         throw new Exception("Backoffice Server Connection Fail!");
                     }
@@ -309,10 +309,10 @@ namespace Retail.DataAccess
         /// </summary>
         void GetApiToken()
         {
-            if (token == null)
+            if (m_TokenByte == null)
             {
                 // Compress AccessToken
-                token = ObjectUtil.Instance.CompressObject(m_WebServiceInfo.Token);
+                m_TokenByte = ObjectUtil.Instance.CompressObject(m_WebServiceInfo.Token);
             }
         }
 
@@ -378,7 +378,7 @@ namespace Retail.DataAccess
             try
             {
                 StartConnect();
-                return m_RetailService.ExecuteScalar(token, strQry);
+                return m_RetailService.ExecuteScalar(m_TokenByte, strQry);
             }
             catch (Exception error)
             {
@@ -398,7 +398,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                object returnValue = m_RetailService.ExecuteScalarA(token, ref dataParam);
+                object returnValue = m_RetailService.ExecuteScalarA(m_TokenByte, ref dataParam);
                 this.CopyParameter(Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter, param);
                 return returnValue;
             }
@@ -419,7 +419,7 @@ namespace Retail.DataAccess
             try
             {
                 StartConnect();
-                return ConvertUtil.Instance.ToString(m_RetailService.ExecuteScalar(token, strQry));
+                return ConvertUtil.Instance.ToString(m_RetailService.ExecuteScalar(m_TokenByte, strQry));
             }
             catch (Exception error)
             {
@@ -442,7 +442,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                m_RetailService.ExecProc(token, ref dataParam);
+                m_RetailService.ExecProc(m_TokenByte, ref dataParam);
                 CommandParameter newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter);
                 this.CopyParameter(newCommandParam, param);
             }
@@ -464,7 +464,7 @@ namespace Retail.DataAccess
                 if (param.Count == 0) { return; }
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                m_RetailService.ExecProcA(token, ref dataParam);
+                m_RetailService.ExecProcA(m_TokenByte, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
             }
@@ -486,7 +486,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                byte[] dataResult = m_RetailService.GetProc(token, ref dataParam);
+                byte[] dataResult = m_RetailService.GetProc(m_TokenByte, ref dataParam);
                 CommandParameter newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter);
                 this.CopyParameter(newCommandParam, param);
                 DataSet ds = (DataSet)Retail.Util.ObjectUtil.Instance.DeCompressObject(dataResult);
@@ -512,7 +512,7 @@ namespace Retail.DataAccess
                 if (param.Count == 0) { return null; }
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                byte[] dataResult = m_RetailService.GetProcA(token, ref dataParam);
+                byte[] dataResult = m_RetailService.GetProcA(m_TokenByte, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
                 DataSet ds = (DataSet)Retail.Util.ObjectUtil.Instance.DeCompressObject(dataResult);
@@ -536,7 +536,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                m_RetailService.GetDataSetProc(token, ref dataParam);
+                m_RetailService.GetDataSetProc(m_TokenByte, ref dataParam);
                 CommandParameter newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter);
                 this.CopyParameter(newCommandParam, param);
                 AdjustDSTimeZone(param.DataSet);
@@ -559,7 +559,7 @@ namespace Retail.DataAccess
                 if (param.Count == 0) { return; }
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                m_RetailService.GetDataSetProcA(token, ref dataParam);
+                m_RetailService.GetDataSetProcA(m_TokenByte, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
                 param.ForEach(p => { if (p != null) AdjustDSTimeZone(p.DataSet); });
@@ -581,7 +581,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                m_RetailService.ExecSqlParam(token, ref dataParam);
+                m_RetailService.ExecSqlParam(m_TokenByte, ref dataParam);
                 CommandParameter newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter);
                 this.CopyParameter(newCommandParam, param);
             }
@@ -603,7 +603,7 @@ namespace Retail.DataAccess
                 if (param.Count == 0) { return; }
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                m_RetailService.ExecSqlParamA(token, ref dataParam);
+                m_RetailService.ExecSqlParamA(m_TokenByte, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
             }
@@ -628,7 +628,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                byte[] dataResult = m_RetailService.GetSqlParam(token, ref dataParam);
+                byte[] dataResult = m_RetailService.GetSqlParam(m_TokenByte, ref dataParam);
                 CommandParameter newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter);
                 this.CopyParameter(newCommandParam, param);
                 DataSet ds = (DataSet)Retail.Util.ObjectUtil.Instance.DeCompressObject(dataResult);
@@ -654,7 +654,7 @@ namespace Retail.DataAccess
                 if (param.Count == 0) { return null; }
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                byte[] dataResult = m_RetailService.GetSqlParamA(token, ref dataParam);
+                byte[] dataResult = m_RetailService.GetSqlParamA(m_TokenByte, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
                 DataSet ds = (DataSet)Retail.Util.ObjectUtil.Instance.DeCompressObject(dataResult);
@@ -678,7 +678,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                m_RetailService.GetDataSetSql(token, ref dataParam);
+                m_RetailService.GetDataSetSql(m_TokenByte, ref dataParam);
                 CommandParameter newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as CommandParameter);
                 this.CopyParameter(newCommandParam, param);
                 AdjustDSTimeZone(param.DataSet);
@@ -701,7 +701,7 @@ namespace Retail.DataAccess
                 if (param.Count == 0) { return; }
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(param);
-                m_RetailService.GetDataSetSqlA(token, ref dataParam);
+                m_RetailService.GetDataSetSqlA(m_TokenByte, ref dataParam);
                 List<CommandParameter> newCommandParam = (Retail.Util.ObjectUtil.Instance.DeCompressObject(dataParam) as List<CommandParameter>);
                 this.CopyParameter(newCommandParam, param);
                 param.ForEach(p => { if (p != null) AdjustDSTimeZone(p.DataSet); });
@@ -726,7 +726,7 @@ namespace Retail.DataAccess
             {
                 StartConnect();
                 byte[] dataParam = ObjectUtil.Instance.CompressObject(sqlCommand);
-                m_RetailService.ExecCommand(token, ref dataParam);
+                m_RetailService.ExecCommand(m_TokenByte, ref dataParam);
             }
             catch (Exception error)
             {
