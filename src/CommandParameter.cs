@@ -320,7 +320,7 @@ namespace Retail.DataAccess
             var allQueries = new StringBuilder();
             foreach (var commandParameter in commandParameters)
             {
-                allQueries.AppendLine("EXEC " + commandParameter.CommandText + "");
+                allQueries.AppendLine("EXEC " + commandParameter.CommandText);
 
                 foreach (var sqlParam in commandParameter.SqlParamList)
                 {

@@ -240,7 +240,7 @@ namespace Retail.DataAccess
             try
             {
                 // The caller owns the returned open connection and must pass it to Close.
-                SqlConnection temp = new SqlConnection(GetConnectString());
+                SqlConnection connection = new SqlConnection(GetConnectString());
 
                 // Replacing the buffer here drops any text not yet written by an earlier call.
                 m_MsgStringBuilder = new StringBuilder();
@@ -251,8 +251,8 @@ namespace Retail.DataAccess
                     m_IsLogWrite = true;
 
                 // If Open throws, the new SqlConnection is not disposed here.
-                temp.Open();
-                return temp;
+                connection.Open();
+                return connection;
             }
             catch
             {
@@ -269,15 +269,14 @@ namespace Retail.DataAccess
             try
             {
                 // Accepts any object; anything that is not a SqlConnection is ignored.
-                var tmpCon = connection as SqlConnection;
+                var sqlConnection = connection as SqlConnection;
 
-
-                if (tmpCon != null)
+                if (sqlConnection != null)
                 {
                     // Close and Dispose errors are swallowed so a finally block never hides the
                     // original exception.
-                    tmpCon?.Close();
-                    tmpCon?.Dispose();
+                    sqlConnection.Close();
+                    sqlConnection.Dispose();
                 }
             }
             catch
